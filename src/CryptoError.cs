@@ -1,0 +1,7 @@
+namespace DllCryptoLib
+{
+    public enum CryptoError
+    {
+        PLAYBACK_ERR = 0,
+    }
+}
