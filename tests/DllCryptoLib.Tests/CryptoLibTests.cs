@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 
 using CommonLib;
 using DllCryptoLib;
@@ -41,7 +43,8 @@ namespace DllCryptoLib.Tests
             Assert.Equal(CRYPTO_RESULT.SUCCESS, Encrypt(ref frame, RECORD_ENCRYPT_TYPE.RECORD_ENC_FULL, RECORD_ENCRYPT_ALGORITHM.ALG_AES256));
 
             Assert.Equal(0x22, frame[5]);
-            Assert.NotEqual(0, frame[4]);
+            byte[] key = SHA256.HashData(Encoding.Unicode.GetBytes("passphrase"));
+            Assert.Equal((byte)~key.Aggregate((byte)0xFF, (c, b) => (byte)(c ^ b)), frame[4]);
             int sps = 6, idr = 6 + 29 + 9;
             Assert.Equal(plain[sps..(sps + 5)], frame[sps..(sps + 5)]);
             Assert.Equal(plain[idr..(idr + 5)], frame[idr..(idr + 5)]);
