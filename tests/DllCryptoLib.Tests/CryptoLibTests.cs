@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 
 using CommonLib;
-using DllCryptoLib;
 using Xunit;
 
 namespace DllCryptoLib.Tests
