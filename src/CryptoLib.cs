@@ -102,7 +102,8 @@ namespace DllCryptoLib
 
                 //BLock Cipher Only 16Byte Round;
                 //Check Protecting Buffer OverRun
-                if (pos >= (int)CryptoHeaderSize.H264_SLICE && frameData.Length >= (start_idx + pos))
+                if (pos >= (int)CryptoHeaderSize.H264_SLICE && frameData.Length >= (start_idx + pos) &&
+                    (!isSPS || frameData.Length >= (end_idx + 5 + (int)CryptoHeaderSize.H264_SLICE)))
                 {
                     fixed (byte* e = data)
                     {
@@ -291,7 +292,8 @@ namespace DllCryptoLib
                 int pos = (end_idx - start_idx) - ((end_idx - start_idx) % 16);
 
                 //BLock Cipher Only 16Byte Round;
-                if (pos >= (int)CryptoHeaderSize.H264_SLICE && frameData.Length >= (start_idx + pos))
+                if (pos >= (int)CryptoHeaderSize.H264_SLICE && frameData.Length >= (start_idx + pos) &&
+                    (!isSPS || frameData.Length >= (end_idx + 5 + (int)CryptoHeaderSize.H264_SLICE)))
                 {
                     data = new byte[pos];
                     fixed (byte* e = data)
