@@ -51,31 +51,31 @@ namespace DllCryptoLib
                 //Find Sub Header
                 for (int i = start_idx; i + 3 < frameData.Length; i++)
                 {
-                    if (frameData[i] == (int)0x00 &&
-                        frameData[i + 1] == (int)0x00 &&
-                        frameData[i + 2] == (int)0x01)
+                    if (frameData[i] == 0x00 &&
+                        frameData[i + 1] == 0x00 &&
+                        frameData[i + 2] == 0x01)
                     {
-                        if (frameData[i + 3] == (int)0x65 ||
-                            frameData[i + 3] == (int)0x45 ||
-                            frameData[i + 3] == (int)0x25)
+                        if (frameData[i + 3] == 0x65 ||
+                            frameData[i + 3] == 0x45 ||
+                            frameData[i + 3] == 0x25)
                         {
                             end_idx = i - 1;
                             isCompleteCrypto = true;
                             isSPS = true;
                             break;
                         }
-                        else if (frameData[i + 3] == (int)0x21 ||
-                            frameData[i + 3] == (int)0x41 ||
-                            frameData[i + 3] == (int)0x61)
+                        else if (frameData[i + 3] == 0x21 ||
+                            frameData[i + 3] == 0x41 ||
+                            frameData[i + 3] == 0x61)
                         {
                             start_idx = i + 4;
                             end_idx = start_idx + (int)CryptoHeaderSize.H264_SLICE;
                             isCompleteCrypto = true;
                             break;
                         }
-                        else if (frameData[i + 3] == (int)0x67 ||
-                            frameData[i + 3] == (int)0x47 ||
-                            frameData[i + 3] == (int)0x27)
+                        else if (frameData[i + 3] == 0x67 ||
+                            frameData[i + 3] == 0x47 ||
+                            frameData[i + 3] == 0x27)
                         {
                             start_idx = i + 4;
                             continue;
@@ -243,31 +243,31 @@ namespace DllCryptoLib
                 //Find Sub Header
                 for (int i = start_idx; i + 3 < frameData.Length; i++)
                 {
-                    if (frameData[i] == (int)0x00 &&
-                        frameData[i + 1] == (int)0x00 &&
-                        frameData[i + 2] == (int)0x01)
+                    if (frameData[i] == 0x00 &&
+                        frameData[i + 1] == 0x00 &&
+                        frameData[i + 2] == 0x01)
                     {
-                        if (frameData[i + 3] == (int)0x65 ||
-                            frameData[i + 3] == (int)0x45 ||
-                            frameData[i + 3] == (int)0x25)
+                        if (frameData[i + 3] == 0x65 ||
+                            frameData[i + 3] == 0x45 ||
+                            frameData[i + 3] == 0x25)
                         {
                             end_idx = i - 1;
                             isCompleteCrypto = true;
                             isSPS = true;
                             break;
                         }
-                        else if (frameData[i + 3] == (int)0x21 ||
-                            frameData[i + 3] == (int)0x41 ||
-                            frameData[i + 3] == (int)0x61)
+                        else if (frameData[i + 3] == 0x21 ||
+                            frameData[i + 3] == 0x41 ||
+                            frameData[i + 3] == 0x61)
                         {
                             start_idx = i + 4;
                             end_idx = start_idx + (int)CryptoHeaderSize.H264_SLICE;
                             isCompleteCrypto = true;
                             break;
                         }
-                        else if (frameData[i + 3] == (int)0x67 ||
-                            frameData[i + 3] == (int)0x47 ||
-                            frameData[i + 3] == (int)0x27)
+                        else if (frameData[i + 3] == 0x67 ||
+                            frameData[i + 3] == 0x47 ||
+                            frameData[i + 3] == 0x27)
                         {
                             start_idx = i + 4;
                             continue;
