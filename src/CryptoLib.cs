@@ -414,11 +414,11 @@ namespace DllCryptoLib
 
         private byte[] Create128Hash(string strKey)
         {
-            MD5 _128 = MD5.Create();
-            if (_128 != null)
+            MD5 md5 = MD5.Create();
+            if (md5 != null)
             {
-                byte[] key_hash = _128.ComputeHash(Encoding.Unicode.GetBytes(strKey));
-                _128.Dispose();
+                byte[] key_hash = md5.ComputeHash(Encoding.Unicode.GetBytes(strKey));
+                md5.Dispose();
 
                 return key_hash;
             }
@@ -428,11 +428,11 @@ namespace DllCryptoLib
 
         private byte[] Create256Hash(string strKey)
         {
-            SHA256 _256 = SHA256.Create();
-            if (_256 != null)
+            SHA256 sha256 = SHA256.Create();
+            if (sha256 != null)
             {
-                byte[] key_hash = _256.ComputeHash(Encoding.Unicode.GetBytes(strKey));
-                _256.Dispose();
+                byte[] key_hash = sha256.ComputeHash(Encoding.Unicode.GetBytes(strKey));
+                sha256.Dispose();
 
                 return key_hash;
             }
